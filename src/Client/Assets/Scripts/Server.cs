@@ -189,7 +189,7 @@ namespace Room
             if (fromEnd == -1) fromEnd = fromBuffer.Length;
             for (int i = fromStart; i < fromEnd; i++)
                 toBuffer[i + index - fromStart] = fromBuffer[i];
-            return index + fromBuffer.Length;
+            return index + fromEnd - fromStart;
         }
 
         public static DateTime StartTime;
@@ -331,9 +331,9 @@ namespace Room
                         }
 
                         int fsize3 = 4;
-                        for (int i = 0; i < Clans.Count; i++)
+                        foreach (var clan in Clans.Values)
                         {
-                            fsize3 += System.Text.Encoding.UTF8.GetBytes(Clans[i].Name).Length + 4 * Clans[i].Members.Count + 16;
+                            fsize3 += System.Text.Encoding.UTF8.GetBytes(clan.Name).Length + 4 * clan.Members.Count + 16;
                         }
 
                         int size = 4 + 25 + Players.Count * (40 + CharacterAbilities.DataSize) + fsize + World_.World.BufferSize + fsize2 + fsize3;
@@ -421,17 +421,17 @@ namespace Room
                         offset = CopyBuffer(BitConverter.GetBytes((int)((DateTime.Now - StartTime).TotalSeconds) % (12 * 60)), sendBuffer, offset);
 
                         offset = CopyBuffer(BitConverter.GetBytes(Clans.Count), sendBuffer, offset);
-                        for (int i = 0; i < Clans.Count; i++)
+                        foreach (var clan in Clans.Values)
                         {
-                            var name = System.Text.Encoding.UTF8.GetBytes(Clans[i].Name);
-                            offset = CopyBuffer(BitConverter.GetBytes(Clans[i].ID), sendBuffer, offset);
+                            var name = System.Text.Encoding.UTF8.GetBytes(clan.Name);
+                            offset = CopyBuffer(BitConverter.GetBytes(clan.ID), sendBuffer, offset);
                             offset = CopyBuffer(BitConverter.GetBytes(name.Length), sendBuffer, offset);
                             offset = CopyBuffer(name, sendBuffer, offset);
-                            offset = CopyBuffer(BitConverter.GetBytes(Clans[i].Owner?.ID ?? -1), sendBuffer, offset);
-                            offset = CopyBuffer(BitConverter.GetBytes(Clans[i].Members.Count), sendBuffer, offset);
-                            for (int j = 0; j < Clans[i].Members.Count; j++)
+                            offset = CopyBuffer(BitConverter.GetBytes(clan.Owner?.ID ?? -1), sendBuffer, offset);
+                            offset = CopyBuffer(BitConverter.GetBytes(clan.Members.Count), sendBuffer, offset);
+                            for (int j = 0; j < clan.Members.Count; j++)
                             {
-                                offset = CopyBuffer(BitConverter.GetBytes(Clans[i].Members[j].ID), sendBuffer, offset);
+                                offset = CopyBuffer(BitConverter.GetBytes(clan.Members[j].ID), sendBuffer, offset);
                             }
                         }
 
@@ -1024,9 +1024,9 @@ namespace Room
 
 
             int fsize3 = 4;
-            for (int i = 0; i < Clans.Count; i++)
+            foreach (var clan in Clans.Values)
             {
-                fsize3 += System.Text.Encoding.UTF8.GetBytes(Clans[i].Name).Length + 4 * Clans[i].Members.Count + 16;
+                fsize3 += System.Text.Encoding.UTF8.GetBytes(clan.Name).Length + 4 * clan.Members.Count + 16;
             }
 
             int size = 17 + Players.Count * (32 + CharacterAbilities.DataSize) + fsize + World_.World.BufferSize + fsize2 + fsize3;
@@ -1092,17 +1092,17 @@ namespace Room
             offset = CopyBuffer(BitConverter.GetBytes((int)((DateTime.Now - StartTime).TotalSeconds) % (12 * 60)), sendBuffer, offset);
 
             offset = CopyBuffer(BitConverter.GetBytes(Clans.Count), sendBuffer, offset);
-            for (int i = 0; i < Clans.Count; i++)
+            foreach (var clan in Clans.Values)
             {
-                var name = System.Text.Encoding.UTF8.GetBytes(Clans[i].Name);
-                offset = CopyBuffer(BitConverter.GetBytes(Clans[i].ID), sendBuffer, offset);
+                var name = System.Text.Encoding.UTF8.GetBytes(clan.Name);
+                offset = CopyBuffer(BitConverter.GetBytes(clan.ID), sendBuffer, offset);
                 offset = CopyBuffer(BitConverter.GetBytes(name.Length), sendBuffer, offset);
                 offset = CopyBuffer(name, sendBuffer, offset);
-                offset = CopyBuffer(BitConverter.GetBytes(Clans[i].Owner?.ID ?? -1), sendBuffer, offset);
-                offset = CopyBuffer(BitConverter.GetBytes(Clans[i].Members.Count), sendBuffer, offset);
-                for (int j = 0; j < Clans[i].Members.Count; j++)
+                offset = CopyBuffer(BitConverter.GetBytes(clan.Owner?.ID ?? -1), sendBuffer, offset);
+                offset = CopyBuffer(BitConverter.GetBytes(clan.Members.Count), sendBuffer, offset);
+                for (int j = 0; j < clan.Members.Count; j++)
                 {
-                    offset = CopyBuffer(BitConverter.GetBytes(Clans[i].Members[j].ID), sendBuffer, offset);
+                    offset = CopyBuffer(BitConverter.GetBytes(clan.Members[j].ID), sendBuffer, offset);
                 }
             }
 

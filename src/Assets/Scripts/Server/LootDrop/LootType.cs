@@ -1,0 +1,7 @@
+public enum LootType : byte
+{
+    Wood,
+    Stone,
+    Gold,
+    Food,
+}

@@ -1,0 +1,35 @@
+namespace Room
+{
+    public enum SendMessageType : byte
+    {
+        Ping = 0,
+        ConnectFail = 3,
+        PlayerConnect = 7,
+        PlayerDisconnect = 8,
+        PlayerAnimation = 9,
+        PlayerTool = 10,
+        PlayerDamage = 11,
+        PlayerHeal = 12,
+        PlayerRespawn = 13,
+        CreateBullet = 14,
+        ChatMessage = 15,
+        GetPing = 16,
+        EnvironmentSpawn = 17,
+        EnvironmentDamage = 18,
+        MobSpawn = 19,
+        MobDamage = 20,
+        MobAnimation = 21,
+        MobRPC = 22,
+        CreateBuilding = 23,
+        BuildingDamage = 25,
+        CreateClan = 26,
+        JoinClan = 27,
+        AcceptClan = 28,
+        LeaveClan = 29,
+        DestroyClan = 30,
+        ChangeAbilitys = 31,
+        StatueSpawn = 32,
+        StatueChangeTarget = 33,
+        StatueDestroy = 34,
+    }
+}
