@@ -475,6 +475,7 @@ namespace Room
                         Instance.StopCoroutine(c3);
                         var player3 = Players[id3];
                         player3.ChangeConnection(host, connection);
+                        Listeners.RemoveAll(l => l.Host == host && l.Connection == connection);
 
                         SendReconnect(player3);
                         break;
