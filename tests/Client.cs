@@ -25,6 +25,9 @@ sealed class Client
         PlayerLoop.RunFrame();
     }
 
+    // Every client stays open, so that no later client gets a closed one's port and is taken for it.
+    private static readonly List<Client> all = new List<Client>();
+
     private readonly UdpClient udp;
     private readonly ClientWebSocket web;
     private readonly byte[] webBuffer = new byte[65536];
@@ -35,6 +38,7 @@ sealed class Client
 
     public Client(bool overWebSocket = false)
     {
+        all.Add(this);
         if (overWebSocket)
         {
             web = new ClientWebSocket();

@@ -257,7 +257,7 @@ public class JobTests
             var boss = client.Expect((Sent)24).Movements().Values.FirstOrDefault(m => m[0] != 500);
             if (boss != null)
                 client.Move(boss[0], boss[1]);
-            dash = client.Next(Sent.MobRPC, m => m.IntAt(5) == 0 && System.BitConverter.ToSingle(m.Bytes, 25) != 500, 0.2);
+            dash = client.Next(Sent.MobRPC, m => m.IntAt(5) == 0 && m.IntAt(25) != 500, 0.2);
         }
         Assert.NotNull(dash);
         Assert.Equal(21, client.Expect(Sent.MobRPC, m => m.IntAt(5) == 1 && m.IntAt(1) == dash.IntAt(1), 0).Bytes.Length);
