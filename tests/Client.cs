@@ -133,6 +133,19 @@ sealed class Client
         return state;
     }
 
+    // The mobs' movement buffer, once a mob lives.
+    public Dictionary<int, float[]> Mobs()
+    {
+        for (var polls = 0; ; polls++)
+        {
+            Send(ReceiveMessageType.NoMovePlayer, ID);
+            var mobs = Expect((SendMessageType)24).Movements();
+            if (mobs.Count > 0 || polls == 50)
+                return mobs;
+            Run(0.1);
+        }
+    }
+
     public void Move(float x, float y) => Send(ReceiveMessageType.MovePlayer, ID, x, y, 0f, 0f, 0f);
 
     private void Drain()

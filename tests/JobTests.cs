@@ -139,8 +139,7 @@ public class JobTests
     {
         var client = new Client();
         client.Join();
-        client.Send(Receive.NoMovePlayer, client.ID);
-        var (id, mob) = client.Expect((Sent)24, m => m.Bytes.Length > 1).Movements().First();
+        var (id, mob) = client.Mobs().First();
 
         client.Send(Receive.MobDamage, id, 10, mob[0] - 1, mob[1], 20f, -1);
         Assert.Equal(90, client.Expect(Sent.MobDamage, m => m.IntAt(1) == id).IntAt(5));
@@ -238,11 +237,16 @@ public class JobTests
     {
         var client = new Client();
         client.Join();
-        client.Send(Receive.NoMovePlayer, client.ID);
-        var (id, before) = client.Expect((Sent)24, m => m.Bytes.Length > 1).Movements().First();
-        Client.Run(1.5);
-        client.Send(Receive.NoMovePlayer, client.ID);
-        Assert.NotEqual(before.Take(2), client.Expect((Sent)24).Movements()[id].Take(2));
+        var (id, before) = client.Mobs().First();
+        var now = before;
+        for (var polls = 0; polls < 30 && (now[0] == before[0] || now[3] == 0 && now[4] == 0); polls++)
+        {
+            Client.Run(0.1);
+            client.Send(Receive.NoMovePlayer, client.ID);
+            now = client.Expect((Sent)24).Movements()[id];
+        }
+        Assert.NotEqual(before[0], now[0]);
+        Assert.True(now[3] != 0 || now[4] != 0);
     }
 
     [Fact]
@@ -253,8 +257,7 @@ public class JobTests
         Reader dash = null;
         for (var tries = 0; tries < 100 && dash == null; tries++)
         {
-            client.Send(Receive.NoMovePlayer, client.ID);
-            var boss = client.Expect((Sent)24).Movements().Values.FirstOrDefault(m => m[0] != 500);
+            var boss = client.Mobs().Values.FirstOrDefault(m => m[0] != 500);
             if (boss != null)
                 client.Move(boss[0], boss[1]);
             dash = client.Next(Sent.MobRPC, m => m.IntAt(5) == 0 && m.IntAt(25) != 500, 0.2);
