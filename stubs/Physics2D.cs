@@ -25,16 +25,9 @@ namespace UnityEngine
         private static readonly HashSet<(int, int)> ignoredLayers = new HashSet<(int, int)>();
         private static HashSet<(CircleCollider2D, CircleCollider2D)> touching = new HashSet<(CircleCollider2D, CircleCollider2D)>();
 
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
+        public static void IgnoreLayerCollision(int layer1, int layer2)
         {
-            if (ignore)
-            {
-                ignoredLayers.Add((Math.Min(layer1, layer2), Math.Max(layer1, layer2)));
-            }
-            else
-            {
-                ignoredLayers.Remove((Math.Min(layer1, layer2), Math.Max(layer1, layer2)));
-            }
+            ignoredLayers.Add((Math.Min(layer1, layer2), Math.Max(layer1, layer2)));
         }
 
         public static Collider2D[] OverlapBoxAll(Vector2 point, Vector2 size, float angle, int layerMask)
