@@ -63,10 +63,11 @@ public static class Program
 
     public static T Set<T>(T target, string field, object value)
     {
-        var type = target.GetType();
-        while (type.GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly) == null)
-            type = type.BaseType;
-        type.GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly).SetValue(target, value);
+        FieldInfo info;
+        for (var type = target.GetType(); (info = type.GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)) == null; type = type.BaseType)
+        {
+        }
+        info.SetValue(target, value);
         return target;
     }
 
