@@ -65,6 +65,8 @@ public class JobTests
         Assert.Equal(new[] { 10f, 20f, 30f, 1f, 2f }, client.Expect((Sent)4).Movements()[client.ID]);
         client.Expect((Sent)24);
 
+        new Client().Send(Receive.MovePlayer, client.ID, 50f, 50f, 0f, 0f, 0f);
+        Client.Run(0.1);
         client.Send(Receive.NoMovePlayer, client.ID);
         Assert.Equal(10f, client.Expect((Sent)4).Movements()[client.ID][0]);
         client.Expect((Sent)24);
@@ -216,6 +218,8 @@ public class JobTests
 
         member.Send(Receive.LeaveClan, member.ID);
         owner.Expect(Sent.LeaveClan, m => m.IntAt(1) == member.ID);
+        member.Send(Receive.DestroyClan, clan);
+        Assert.False(owner.Got(Sent.DestroyClan, m => m.IntAt(1) == clan));
         owner.Send(Receive.DestroyClan, clan);
         member.Expect(Sent.DestroyClan, m => m.IntAt(1) == clan);
         Assert.DoesNotContain(new Client().Join().Clans, c => c.ID == clan);

@@ -201,7 +201,7 @@ namespace Room
                 case ReceiveMessageType.MovePlayer:
                 {
                     var id = BitConverter.ToInt32(buffer, 1);
-                    if (Players.TryGetValue(id, out var player))
+                    if (Players.TryGetValue(id, out var player) && player.UsesConnection(host, connection))
                     {
                         player.Character.Transform.position = new Vector2(BitConverter.ToSingle(buffer, 5), BitConverter.ToSingle(buffer, 9));
                         player.Character.Rigidbody.velocity = new Vector2(BitConverter.ToSingle(buffer, 17), BitConverter.ToSingle(buffer, 21));
@@ -501,7 +501,7 @@ namespace Room
                 case ReceiveMessageType.PlayerTool:
                     buffer[0] = (byte)SendMessageType.PlayerTool;
                     var id4 = BitConverter.ToInt32(buffer, 1);
-                    if (Players.TryGetValue(id4, out var player4))
+                    if (Players.TryGetValue(id4, out var player4) && player4.UsesConnection(host, connection))
                     {
                         var toolID = BitConverter.ToInt32(buffer, 5);
                         player4.Character.ToolID = toolID;
@@ -683,7 +683,7 @@ namespace Room
                 case ReceiveMessageType.PlayerHeal:
                     buffer[0] = (byte)SendMessageType.PlayerHeal;
                     var id9 = BitConverter.ToInt32(buffer, 1);
-                    if (Players.TryGetValue(id9, out var player9))
+                    if (Players.TryGetValue(id9, out var player9) && player9.UsesConnection(host, connection))
                     {
                         var heal = BitConverter.ToInt32(buffer, 5);
                         player9.Character.Health += heal;
@@ -695,7 +695,7 @@ namespace Room
                 case ReceiveMessageType.CreateBuilding:
                     buffer[0] = (byte)SendMessageType.CreateBuilding;
                     var id10 = BitConverter.ToInt32(buffer, 1);
-                    if (Players.TryGetValue(id10, out var player10))
+                    if (Players.TryGetValue(id10, out var player10) && player10.UsesConnection(host, connection))
                     {
                         var build = BitConverter.ToInt32(buffer, 5);
                         if (build < NetworkResources.Buildings.Length)
@@ -720,7 +720,7 @@ namespace Room
                     break;
                 case ReceiveMessageType.PlayerRespawn:
                     var id11 = BitConverter.ToInt32(buffer, 1);
-                    if (Players.TryGetValue(id11, out var player11))
+                    if (Players.TryGetValue(id11, out var player11) && player11.UsesConnection(host, connection))
                     {
                         player11.Character.gameObject.SetActive(true);
                         player11.Character.Init(id11, NetworkResources.SkinHealths[player11.SkinID]);
@@ -748,7 +748,7 @@ namespace Room
                     if (Players.TryGetValue(id12, out var player12))
                     {
                         var clanID = BitConverter.ToInt32(buffer, 5);
-                        if (Clans.TryGetValue(clanID, out var clan))
+                        if (Clans.TryGetValue(clanID, out var clan) && clan.Owner.UsesConnection(host, connection))
                         {
                             clan.Members.Add(player12);
                             player12.Clan = clan;
@@ -763,7 +763,7 @@ namespace Room
                     break;
                 case ReceiveMessageType.JoinClan:
                     var id13 = BitConverter.ToInt32(buffer, 1);
-                    if (Players.TryGetValue(id13, out var player13))
+                    if (Players.TryGetValue(id13, out var player13) && player13.UsesConnection(host, connection))
                     {
                         var clanID = BitConverter.ToInt32(buffer, 5);
                         if (Clans.TryGetValue(clanID, out var clan))
@@ -776,7 +776,7 @@ namespace Room
                     break;
                 case ReceiveMessageType.LeaveClan:
                     var id14 = BitConverter.ToInt32(buffer, 1);
-                    if (Players.TryGetValue(id14, out var player14))
+                    if (Players.TryGetValue(id14, out var player14) && player14.UsesConnection(host, connection))
                     {
                         player14.Clan.Members.Remove(player14);
                         player14.Clan = null;
@@ -791,7 +791,7 @@ namespace Room
                     var id15 = BitConverter.ToInt32(buffer, 1);
                     var size4 = BitConverter.ToInt32(buffer, 5);
                     var name = System.Text.Encoding.UTF8.GetString(buffer, 9, size4);
-                    if (Players.TryGetValue(id15, out var player15))
+                    if (Players.TryGetValue(id15, out var player15) && player15.UsesConnection(host, connection))
                     {
                         var clan = new Clan(name, player15);
 
@@ -808,7 +808,7 @@ namespace Room
                 }
                 case ReceiveMessageType.DestroyClan:
                     var id16 = BitConverter.ToInt32(buffer, 1);
-                    if (Clans.TryGetValue(id16, out var clan16))
+                    if (Clans.TryGetValue(id16, out var clan16) && clan16.Owner.UsesConnection(host, connection))
                     {
                         Debug.Log($"Destroy Clan: {clan16.Name}");
 
@@ -827,7 +827,7 @@ namespace Room
                 case ReceiveMessageType.ChangeAbilitys:
                     buffer[0] = (byte)SendMessageType.ChangeAbilitys;
                     var id17 = BitConverter.ToInt32(buffer, 1);
-                    if (Players.TryGetValue(id17, out var player17))
+                    if (Players.TryGetValue(id17, out var player17) && player17.UsesConnection(host, connection))
                     {
                         player17.Character.Abilities = CharacterAbilities.Deserialize(buffer, 5);
 

@@ -80,6 +80,8 @@ namespace Room
             Connection = connection;
         }
 
+        public bool UsesConnection(int host, int connection) => Host == host && Connection == connection;
+
         public static int GenerateID => count++;
     }
 }
