@@ -179,6 +179,7 @@ sealed class Reader
     public byte[] Take(int count) => Bytes.Skip((Offset += count) - count).Take(count).ToArray();
     public string String() => Encoding.UTF8.GetString(Take(Int()));
     public int IntAt(int offset) => BitConverter.ToInt32(Bytes, offset);
+    public float FloatAt(int offset) => BitConverter.ToSingle(Bytes, offset);
 
     // The mobs' or players' movement buffer: ID -> position, rotation and velocity.
     public Dictionary<int, float[]> Movements()

@@ -264,11 +264,13 @@ public class JobTests
             var boss = client.Mobs().Values.FirstOrDefault(m => m[0] != 500);
             if (boss != null)
                 client.Move(boss[0], boss[1]);
-            dash = client.Next(Sent.MobRPC, m => m.IntAt(5) == 0 && m.IntAt(25) != 500, 0.2);
+            dash = client.Next(Sent.MobRPC, m => m.IntAt(5) == 0 && m.FloatAt(25) != 500, 0.2);
         }
         Assert.NotNull(dash);
         Assert.Equal(21, client.Expect(Sent.MobRPC, m => m.IntAt(5) == 1 && m.IntAt(1) == dash.IntAt(1), 0).Bytes.Length);
         Assert.Equal(90, client.Expect(Sent.PlayerDamage, m => m.IntAt(1) == client.ID).IntAt(5));
+        client.Move(-100, -100);
+        client.Expect(Sent.MobRPC, m => m.IntAt(5) == 0 && m.FloatAt(25) == 500 && m.FloatAt(29) == 500, 20);
     }
 
     [Fact]

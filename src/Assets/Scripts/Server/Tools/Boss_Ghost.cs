@@ -59,8 +59,8 @@ public class Boss_Ghost : Mob
                 if (BitConverter.ToInt32(Room.Server.MobBuffer, index) == ID)
                 {
                     index += 4;
-                    index = Room.Server.CopyBuffer(BitConverter.GetBytes(500), Room.Server.MobBuffer, index);
-                    index = Room.Server.CopyBuffer(BitConverter.GetBytes(500), Room.Server.MobBuffer, index);
+                    index = Room.Server.CopyBuffer(BitConverter.GetBytes(500f), Room.Server.MobBuffer, index);
+                    index = Room.Server.CopyBuffer(BitConverter.GetBytes(500f), Room.Server.MobBuffer, index);
                     index = Room.Server.CopyBuffer(BitConverter.GetBytes(0), Room.Server.MobBuffer, index);
                     index = Room.Server.CopyBuffer(BitConverter.GetBytes(0), Room.Server.MobBuffer, index);
                     index = Room.Server.CopyBuffer(BitConverter.GetBytes(0), Room.Server.MobBuffer, index);
@@ -118,8 +118,8 @@ public class Boss_Ghost : Mob
             if (enemy == null)
             {
                 TargetPostion = Transform.position;
-                Room.Server.CopyBuffer(BitConverter.GetBytes(500), buf, 12);
-                Room.Server.CopyBuffer(BitConverter.GetBytes(500), buf, 16);
+                Room.Server.CopyBuffer(BitConverter.GetBytes(500f), buf, 12);
+                Room.Server.CopyBuffer(BitConverter.GetBytes(500f), buf, 16);
                 Room.Server.SendMobRPC(ID, 0, buf, 20);
             }
             else
