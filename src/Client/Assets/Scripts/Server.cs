@@ -120,7 +120,7 @@ namespace Room
 
                         foreach (var player in Players.Values)
                         {
-                            if (player.Host == recHostId && player.Connection == connectionId)
+                            if (player.UsesConnection(recHostId, connectionId))
                             {
                                 Debug.Log("Player Disconnected");
                                 DisconnectCrorutines[player.ID] = StartCoroutine(DissconnectCoroutine(player));
@@ -252,7 +252,7 @@ namespace Room
                     Action onFind = null;
                     foreach (var p in Players.Values)
                     {
-                        if (p.Host == host && p.Connection == connection)
+                        if (p.UsesConnection(host, connection))
                         {
                             onFind = () =>
                             {
