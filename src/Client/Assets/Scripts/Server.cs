@@ -25,7 +25,7 @@ namespace Room
 
         public static List<Listener> Listeners = new List<Listener>();
         public static Dictionary<int, Player> Players = new Dictionary<int, Player>();
-        public static Dictionary<int, Coroutine> DisconnectCrorutines = new Dictionary<int, Coroutine>();
+        public static Dictionary<int, Coroutine> DisconnectCoroutines = new Dictionary<int, Coroutine>();
         public static Dictionary<int, Clan> Clans = new Dictionary<int, Clan>();
 
         public static byte[] MoveBuffer = new byte[1];
@@ -34,7 +34,7 @@ namespace Room
         static byte[] buffer = new byte[65535];
         static byte[] sendBuffer = new byte[65535];
 
-        public static bool IsInitilized { get; private set; } = false;
+        public static bool IsInitialized { get; private set; } = false;
 
         void Start()
         {
@@ -70,12 +70,12 @@ namespace Room
             World_.World.Init();
 
 
-            IsInitilized = true;
+            IsInitialized = true;
         }
 
         void Update()
         {
-            if (!IsInitilized)
+            if (!IsInitialized)
                 return;
             
             NetworkEventType recData;
@@ -123,7 +123,7 @@ namespace Room
                             if (player.UsesConnection(recHostId, connectionId))
                             {
                                 Debug.Log("Player Disconnected");
-                                DisconnectCrorutines[player.ID] = StartCoroutine(DissconnectCoroutine(player));
+                                DisconnectCoroutines[player.ID] = StartCoroutine(DisconnectCoroutine(player));
                                 break;
                             }
                         }
@@ -133,11 +133,11 @@ namespace Room
             while (recData != NetworkEventType.Nothing);
         }
 
-        IEnumerator DissconnectCoroutine(Player player)
+        IEnumerator DisconnectCoroutine(Player player)
         {
             yield return new WaitForSeconds(60f);
 
-            DisconnectCrorutines.Remove(player.ID);
+            DisconnectCoroutines.Remove(player.ID);
 
             Players.Remove(player.ID);
             Destroy(player.Character.gameObject);
@@ -156,14 +156,14 @@ namespace Room
             sendBuffer[0] = (byte)SendMessageType.PlayerDisconnect;
             CopyBuffer(BitConverter.GetBytes(player.ID), sendBuffer, 1);
 
-            var lastMoberBuffer = MoveBuffer;
+            var lastMoveBuffer = MoveBuffer;
             MoveBuffer = new byte[MoveBuffer.Length - 24];
             for (int i = 1; i < (Players.Count + 1) * 24 + 1; i += 24)
             {
-                if (BitConverter.ToInt32(lastMoberBuffer, i) == player.ID)
+                if (BitConverter.ToInt32(lastMoveBuffer, i) == player.ID)
                 {
-                    CopyBuffer(lastMoberBuffer, MoveBuffer, 0, 0, i);
-                    CopyBuffer(lastMoberBuffer, MoveBuffer, i, i + 24, lastMoberBuffer.Length);
+                    CopyBuffer(lastMoveBuffer, MoveBuffer, 0, 0, i);
+                    CopyBuffer(lastMoveBuffer, MoveBuffer, i, i + 24, lastMoveBuffer.Length);
                     break;
                 }
             }
@@ -256,10 +256,10 @@ namespace Room
                         {
                             onFind = () =>
                             {
-                                if (DisconnectCrorutines.TryGetValue(p.ID, out var c))
+                                if (DisconnectCoroutines.TryGetValue(p.ID, out var c))
                                 {
                                     Instance.StopCoroutine(c);
-                                    DisconnectCrorutines.Remove(p.ID);
+                                    DisconnectCoroutines.Remove(p.ID);
                                 }
 
                                 Players.Remove(p.ID);
@@ -279,14 +279,14 @@ namespace Room
                                 sendBuffer[0] = (byte)SendMessageType.PlayerDisconnect;
                                 CopyBuffer(BitConverter.GetBytes(p.ID), sendBuffer, 1);
 
-                                var lastMoberBuffer = MoveBuffer;
+                                var lastMoveBuffer = MoveBuffer;
                                 MoveBuffer = new byte[MoveBuffer.Length - 24];
                                 for (int i = 1; i < (Players.Count + 1) * 24 + 1; i += 24)
                                 {
-                                    if (BitConverter.ToInt32(lastMoberBuffer, i) == p.ID)
+                                    if (BitConverter.ToInt32(lastMoveBuffer, i) == p.ID)
                                     {
-                                        CopyBuffer(lastMoberBuffer, MoveBuffer, 0, 0, i);
-                                        CopyBuffer(lastMoberBuffer, MoveBuffer, i, i + 24, lastMoberBuffer.Length);
+                                        CopyBuffer(lastMoveBuffer, MoveBuffer, 0, 0, i);
+                                        CopyBuffer(lastMoveBuffer, MoveBuffer, i, i + 24, lastMoveBuffer.Length);
                                         break;
                                     }
                                 }
@@ -322,21 +322,21 @@ namespace Room
                         Debug.Log($"{nick} joined room");
 
                         var player = new Player(connection, host, rid, nick, skinID);
-                        int fsize = 0;
-                        int fsize2 = 0;
+                        int nicknamesSize = 0;
+                        int buildingsSize = 0;
                         foreach (var p in Players.Values)
                         {
-                            fsize += System.Text.Encoding.UTF8.GetBytes(p.Nickname).Length;
-                            fsize2 += 4 + 24 * p.Buildings.Count;
+                            nicknamesSize += System.Text.Encoding.UTF8.GetBytes(p.Nickname).Length;
+                            buildingsSize += 4 + 24 * p.Buildings.Count;
                         }
 
-                        int fsize3 = 4;
+                        int clansSize = 4;
                         foreach (var clan in Clans.Values)
                         {
-                            fsize3 += System.Text.Encoding.UTF8.GetBytes(clan.Name).Length + 4 * clan.Members.Count + 16;
+                            clansSize += System.Text.Encoding.UTF8.GetBytes(clan.Name).Length + 4 * clan.Members.Count + 16;
                         }
 
-                        int size = 4 + 25 + Players.Count * (40 + CharacterAbilities.DataSize) + fsize + World_.World.BufferSize + fsize2 + fsize3;
+                        int size = 4 + 25 + Players.Count * (40 + CharacterAbilities.DataSize) + nicknamesSize + World_.World.BufferSize + buildingsSize + clansSize;
 
                         int offset = 0;
                         sendBuffer[offset++] = (byte)ReceiveMessageType.Join;
@@ -438,14 +438,14 @@ namespace Room
                         Send(sendBuffer, size, player.Host, player.Connection, ReliableFragmentedChannel);
 
                         Players.Add(player.ID, player);
-                        var mbLast = MoveBuffer;
+                        var lastMoveBuffer = MoveBuffer;
                         MoveBuffer = new byte[MoveBuffer.Length + 24];
                         offset = (Players.Count - 1) * 24 + 1;
-                        CopyBuffer(mbLast, MoveBuffer, 0, 0, offset);
+                        CopyBuffer(lastMoveBuffer, MoveBuffer, 0, 0, offset);
                         offset = CopyBuffer(BitConverter.GetBytes(player.ID), MoveBuffer, offset);
                         offset = CopyBuffer(BitConverter.GetBytes(player.Character.Transform.position.x), MoveBuffer, offset);
                         offset = CopyBuffer(BitConverter.GetBytes(player.Character.Transform.position.y), MoveBuffer, offset);
-                        CopyBuffer(mbLast, MoveBuffer, Players.Count * 24 + 1, (Players.Count - 1) * 24 + 1);
+                        CopyBuffer(lastMoveBuffer, MoveBuffer, Players.Count * 24 + 1, (Players.Count - 1) * 24 + 1);
 
                         offset = 0;
                         sendBuffer[offset++] = (byte)SendMessageType.Ping;
@@ -469,9 +469,9 @@ namespace Room
                     }
                 case ReceiveMessageType.Reconnect:
                     var id3 = BitConverter.ToInt32(buffer, 1);
-                    if(DisconnectCrorutines.TryGetValue(id3, out var c3))
+                    if(DisconnectCoroutines.TryGetValue(id3, out var c3))
                     {
-                        DisconnectCrorutines.Remove(id3);
+                        DisconnectCoroutines.Remove(id3);
                         Instance.StopCoroutine(c3);
                         var player3 = Players[id3];
                         player3.ChangeConnection(host, connection);
@@ -579,17 +579,17 @@ namespace Room
                             World_.World.Mobs.Remove(id6);
 
                             offset2 = 0;
-                            var new2 = new byte[MobBuffer.Length - 24];
-                            new2[offset2++] = MobBuffer[0];
+                            var newMobBuffer = new byte[MobBuffer.Length - 24];
+                            newMobBuffer[offset2++] = MobBuffer[0];
                             for (int i = 1; i < MobBuffer.Length; i += 24)
                             {
                                 if (BitConverter.ToInt32(MobBuffer, i) != id6)
                                 {
                                     for (int j = 0; j < 24; j++)
-                                        new2[offset2++] = MobBuffer[i + j];
+                                        newMobBuffer[offset2++] = MobBuffer[i + j];
                                 }
                             }
-                            MobBuffer = new2;
+                            MobBuffer = newMobBuffer;
 
                             Destroy(mob6.gameObject);
                         }
@@ -1015,22 +1015,22 @@ namespace Room
 
         public static void SendReconnect(Player player)
         {
-            int fsize = 0;
-            int fsize2 = 0;
+            int nicknamesSize = 0;
+            int buildingsSize = 0;
             foreach (var p in Players.Values)
             {
-                fsize += System.Text.Encoding.UTF8.GetBytes(p.Nickname).Length;
-                fsize2 += 4 + 24 * p.Buildings.Count;
+                nicknamesSize += System.Text.Encoding.UTF8.GetBytes(p.Nickname).Length;
+                buildingsSize += 4 + 24 * p.Buildings.Count;
             }
 
 
-            int fsize3 = 4;
+            int clansSize = 4;
             foreach (var clan in Clans.Values)
             {
-                fsize3 += System.Text.Encoding.UTF8.GetBytes(clan.Name).Length + 4 * clan.Members.Count + 16;
+                clansSize += System.Text.Encoding.UTF8.GetBytes(clan.Name).Length + 4 * clan.Members.Count + 16;
             }
 
-            int size = 17 + Players.Count * (32 + CharacterAbilities.DataSize) + fsize + World_.World.BufferSize + fsize2 + fsize3;
+            int size = 17 + Players.Count * (32 + CharacterAbilities.DataSize) + nicknamesSize + World_.World.BufferSize + buildingsSize + clansSize;
 
             int offset = 0;
             sendBuffer[offset++] = (byte)ReceiveMessageType.Reconnect;
