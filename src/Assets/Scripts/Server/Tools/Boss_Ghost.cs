@@ -19,7 +19,7 @@ public class Boss_Ghost : Mob
 
     protected override void OnInitialized()
     {
-        CurrentStarte = StartCoroutine(RestState());
+        CurrentState = StartCoroutine(RestState());
     }
 
     protected IEnumerator RestState()
@@ -45,7 +45,7 @@ public class Boss_Ghost : Mob
                 {
                     dir = Transform.position + dir.normalized * 3f;
                 }
-                TargetPostion = dir;
+                TargetPosition = dir;
 
                 yield return new WaitForSeconds(1);
             }
@@ -53,7 +53,7 @@ public class Boss_Ghost : Mob
             var colliders2 = Physics2D.OverlapBoxAll(Transform.position, _viewRectSize, 0, _colliderMask);
             var previousPos = Transform.position;
             Transform.position = new Vector3(500, 500);
-            TargetPostion = new Vector2(500, 500);
+            TargetPosition = new Vector2(500, 500);
             for (int index = 1; index < Room.Server.MobBuffer.Length; index += 24)
             {
                 if (BitConverter.ToInt32(Room.Server.MobBuffer, index) == ID)
@@ -117,14 +117,14 @@ public class Boss_Ghost : Mob
 
             if (enemy == null)
             {
-                TargetPostion = Transform.position;
+                TargetPosition = Transform.position;
                 Room.Server.CopyBuffer(BitConverter.GetBytes(500f), buf, 12);
                 Room.Server.CopyBuffer(BitConverter.GetBytes(500f), buf, 16);
                 Room.Server.SendMobRPC(ID, 0, buf, 20);
             }
             else
             {
-                TargetPostion = targetPos + Transform.up * 10;
+                TargetPosition = targetPos + Transform.up * 10;
                 direction = Transform.position - Transform.up;
 
                 AddKnockback(direction, 20);

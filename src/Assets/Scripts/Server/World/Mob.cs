@@ -34,8 +34,8 @@ namespace Room.World_.Mobs_
         public Transform Transform => transform;
         public Vector2 Velocity => Rigidbody.velocity;
 
-        public Coroutine CurrentStarte { get; protected set; }
-        public Vector2 TargetPostion { get; protected set; }
+        public Coroutine CurrentState { get; protected set; }
+        public Vector2 TargetPosition { get; protected set; }
 
         private static int nextID;
         public static int GenerateID => nextID++;
@@ -45,7 +45,7 @@ namespace Room.World_.Mobs_
             ID = GenerateID;
             Health = MaxHealth;
             World.PlaceOnFreeSpot(transform, SpawnRect, Collider.radius);
-            TargetPostion = transform.position;
+            TargetPosition = transform.position;
 
             OnInitialized();
 
@@ -56,7 +56,7 @@ namespace Room.World_.Mobs_
 
         private void Update()
         {
-            var way = TargetPostion - (Vector2)transform.position;
+            var way = TargetPosition - (Vector2)transform.position;
             var walk = way.sqrMagnitude > 0.01f ? way.normalized * Speed : Vector2.zero;
             Rigidbody.velocity = Rigidbody.velocity * 0.9f + walk * 0.1f;
         }
