@@ -18,7 +18,7 @@ public class Tool_ShortRange : Tool
     {
         var rad = (OwnerTransform.localEulerAngles.z + 90) * Mathf.Deg2Rad;
         var rad2 = OwnerTransform.localEulerAngles.z * Mathf.Deg2Rad;
-        var envc = Physics2D.OverlapBoxAll(
+        var colliders = Physics2D.OverlapBoxAll(
             new Vector2(
                 OwnerTransform.position.x + Mathf.Cos(rad) * _attackOffset.y + Mathf.Cos(rad2) * _attackOffset.x,  
                 OwnerTransform.position.y + Mathf.Sin(rad) * _attackOffset.y + Mathf.Sin(rad2) * _attackOffset.x), 
@@ -26,7 +26,7 @@ public class Tool_ShortRange : Tool
             OwnerTransform.localEulerAngles.z, 
             _colliderMask);
         int targetID = -1;
-        foreach (var c in envc)
+        foreach (var c in colliders)
         {
             c.GetComponent<IHealth>().TakeDamage(_strength, OwnerTransform.position, targetID);
         }
