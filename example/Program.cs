@@ -1,4 +1,4 @@
-// The start: builds what the server's Unity scene holds, the server object and the prefabs, then runs the frame loop.
+// Starts the server: builds what the server's Unity scene holds, the server object and the prefabs, then runs the frame loop.
 using System.Linq;
 using System.Reflection;
 using Room;

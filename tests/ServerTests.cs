@@ -6,7 +6,7 @@ using Xunit;
 using Receive = Room.ReceiveMessageType;
 using Sent = Room.SendMessageType;
 
-public class JobTests
+public class ServerTests
 {
     [Fact]
     public void StartListensOnBothHostsAndSpawnsTheWorld()
